@@ -105,8 +105,9 @@ namespace Deploy.Tests
 		{
 			using (Process cmd = Process.Start(new ProcessStartInfo(stFile, stArgs) { UseShellExecute = false, RedirectStandardError = true }))
 			{
+				string stErr = cmd.StandardError.ReadToEnd();
 				cmd.WaitForExit();
-				Assert.True(cmd.ExitCode == 0, cmd.StandardError.ReadToEnd() + stArgs);
+				Assert.True(cmd.ExitCode == 0, stErr + stArgs);
 			}
 		}
 
