@@ -38,21 +38,21 @@ public abstract class ZipManager
         {
 
 			//Create a temp directory for the compression
-			Directory.CreateDirectory(dirSrc.Name);
-			// The staging folder is named after the project folder and created relative to the
-			// current working directory, not the destination; DeployProject deletes it before and
-			// after each run.
-			DirCopy(dirSrc + @"\bin\Release" , dirSrc.Name);
+			Directory.CreateDirectory(dirSrc.Name + ".tmp");
+			// The staging folder is named after the project folder with a .tmp suffix, so it is never
+			// the project folder itself, and created relative to the current working directory, not
+			// the destination; DeployProject deletes it before and after each run.
+			DirCopy(dirSrc + @"\bin\Release" , dirSrc.Name + ".tmp");
 			// The licence is looked up two levels above the current working directory, so the tool
 			// must be started from a matching location or this copy throws.
-			File.Copy(@"..\..\GNU GENERAL PUBLIC LICENSE.txt",dirSrc.Name + @"\GNU GENERAL PUBLIC LICENSE.txt");
+			File.Copy(@"..\..\GNU GENERAL PUBLIC LICENSE.txt",dirSrc.Name + ".tmp" + @"\GNU GENERAL PUBLIC LICENSE.txt");
 			// svn export requires that the Src target not exist yet; it is created only here,
 			// inside a staging folder that was just emptied.
-			SvnExport(dirSrc.FullName, Path.GetFullPath(dirSrc.Name + @"\Src"));
+			SvnExport(dirSrc.FullName, Path.GetFullPath(dirSrc.Name + ".tmp" + @"\Src"));
 
             // PreserveDirectoryRoot is false, so the archive holds the staging folder's contents
             // at its root rather than under a folder of that name.
-            ZipManager.CreateZip(stZipName ,Path.GetFullPath(dirSrc.Name));
+            ZipManager.CreateZip(stZipName ,Path.GetFullPath(dirSrc.Name + ".tmp"));
 		}
 		
 		public static void SvnExport(string stSrcDir,string stDestDir)
@@ -63,6 +63,7 @@ public abstract class ZipManager
             cmd.StartInfo.Arguments = @"export """ + stSrcDir + @"""  """ + stDestDir + "\"";
             cmd.Start();
             cmd.WaitForExit();
+            if (cmd.ExitCode != 0) throw new Exception("svn export failed for " + stSrcDir);
 		}
         public static void CompileIt(string stSlnPath)
         {
@@ -73,7 +74,7 @@ public abstract class ZipManager
             cmd.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             cmd.Start();
             cmd.WaitForExit();
-
+            if (cmd.ExitCode != 0) throw new Exception("Build failed for " + stSlnPath);
 
         }
         public static void DumpSampleXml()
@@ -167,23 +168,22 @@ Hit any key.");
 			}
 			// A leftover staging folder from an earlier run would otherwise be merged into the new
 			// archive, since DirCopy overwrites files but never removes extra ones.
-			if (Directory.Exists(dSrc.Name))
+			if (Directory.Exists(dSrc.Name + ".tmp"))
 			{
-				Directory.Delete(dSrc.Name, true);
+				Directory.Delete(dSrc.Name + ".tmp", true);
 			}
 
 			Console.WriteLine("\nProcessing project " + dSrc.Name);
 
 			// The solution file must be named after its folder, e.g. C:\Work\Foo holds
-			// C:\Work\Foo\Foo.sln. The MSBuild exit code is not checked, so a failed build still
-			// packages whatever bin\Release holds.
+			// C:\Work\Foo\Foo.sln. A failed build stops this project before anything is packaged.
 			Tools.CompileIt(dSrc.FullName + @"\" + dSrc.Name + ".sln");
 
 			Tools.ZipIt(stZipName, dSrc);
 
-			if (Directory.Exists(dSrc.Name))
+			if (Directory.Exists(dSrc.Name + ".tmp"))
 			{
-				Directory.Delete(dSrc.Name, true);
+				Directory.Delete(dSrc.Name + ".tmp", true);
 			}
 					
 				}

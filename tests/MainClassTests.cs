@@ -70,7 +70,19 @@ namespace Deploy.Tests
 			File.WriteAllText(Path.Combine(stRoot, "GNU GENERAL PUBLIC LICENSE.txt"), "GPL");
 			MainClass.Main(new[] { stSrc, stOut });
 			AssertZip(Path.Combine(stOut, "Foo.zip"));
-			Assert.False(Directory.Exists("Foo"));
+			Assert.False(Directory.Exists("Foo.tmp"));
+
+			string stProgram = File.ReadAllText(Path.Combine(stSrc, "Program.cs"));
+			File.WriteAllText(Path.Combine(stSrc, "Program.cs"), "broken");
+			MainClass.Main(new[] { stSrc, stOut });
+			Assert.Contains("Build failed", output.ToString());
+			Assert.False(File.Exists(Path.Combine(stOut, "Foo.zip")));
+
+			File.WriteAllText(Path.Combine(stSrc, "Program.cs"), stProgram);
+			Directory.Delete(Path.Combine(stSrc, ".svn"), true);
+			MainClass.Main(new[] { stSrc, stOut });
+			Assert.Contains("svn export failed", output.ToString());
+			Assert.False(File.Exists(Path.Combine(stOut, "Foo.zip")));
 		}
 
 		[Fact]
@@ -89,16 +101,16 @@ namespace Deploy.Tests
 			Assert.Contains("Object reference not set", output.ToString());
 		}
 
-		// An svn working copy of tests/Foo; the working directory is set two levels below the root,
-		// where the licence is looked for.
+		// An svn working copy of tests/Foo, in the working directory, which is set two levels below
+		// the root, where the licence is looked for.
 		string WorkingCopy()
 		{
 			Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(stRoot, "a/b")).FullName;
 			string stRepo = Path.Combine(stRoot, "repo");
 			Run("svnadmin", "create \"" + stRepo + "\"");
 			Run("svn", "import -q -m init \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Foo") + "\" \"file://" + stRepo + "/Foo\"");
-			Run("svn", "checkout -q \"file://" + stRepo + "/Foo\" \"" + stRoot + "/src/Foo\"");
-			return stRoot + "/src/Foo";
+			Run("svn", "checkout -q \"file://" + stRepo + "/Foo\" \"" + stRoot + "/a/b/Foo\"");
+			return stRoot + "/a/b/Foo";
 		}
 
 		static void Run(string stFile, string stArgs)
