@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using System.Xml;
 using SevenZip;
 
@@ -85,7 +84,7 @@ public abstract class ZipManager
             // arguments.
             if (!File.Exists(me.DirectoryName + @"\DeploySample.xml"))
             {
-                XmlTextWriter xtr = new XmlTextWriter(me.DirectoryName + @"\DeploySample.xml", (Encoding)null);
+                XmlTextWriter xtr = new XmlTextWriter(me.DirectoryName + @"\DeploySample.xml", null);
                 xtr.Formatting = Formatting.Indented;
                 xtr.Indentation = 2;
                 xtr.WriteStartDocument();
