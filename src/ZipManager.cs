@@ -27,7 +27,6 @@ public abstract class ZipManager
 	internal static void CreateZip(string stZipName, string stDirToZip)
 	{
             compressor.CompressDirectory(stDirToZip, stZipName);
-            return;
 	}
 }
 	class Tools
