@@ -136,15 +136,15 @@ Hit any key.");
                 Directory.CreateDirectory(dest);
             }
             DirectoryInfo di = new DirectoryInfo(src);
-            foreach (FileInfo me in di.GetFiles())
+            foreach (FileInfo fi in di.GetFiles())
             {
-                me.CopyTo(dest + @"\" + Path.GetFileName(me.FullName), true);
+                fi.CopyTo(dest + @"\" + Path.GetFileName(fi.FullName), true);
             }
 
-            foreach (DirectoryInfo me in di.GetDirectories())
+            foreach (DirectoryInfo diSub in di.GetDirectories())
             {
                 // Recurses into every subdirectory, so the whole bin\Release tree is mirrored.
-                DirCopy(me.FullName, dest + @"\" + me.Name);
+                DirCopy(diSub.FullName, dest + @"\" + diSub.Name);
             }
 
         }
