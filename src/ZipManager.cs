@@ -36,21 +36,22 @@ public abstract class ZipManager
         {
 
 			//Create a temp directory for the compression
-			Directory.CreateDirectory(dirSrc.Name + ".tmp");
+			string stTmpDir = dirSrc.Name + ".tmp";
+			Directory.CreateDirectory(stTmpDir);
 			// The staging folder is named after the project folder with a .tmp suffix, so it is never
 			// the project folder itself, and created relative to the current working directory, not
 			// the destination; DeployProject deletes it before and after each run.
-			DirCopy(dirSrc + @"\bin\Release" , dirSrc.Name + ".tmp");
+			DirCopy(dirSrc + @"\bin\Release" , stTmpDir);
 			// The licence is looked up two levels above the current working directory, so the tool
 			// must be started from a matching location or this copy throws.
-			File.Copy(@"..\..\GNU GENERAL PUBLIC LICENSE.txt",dirSrc.Name + ".tmp" + @"\GNU GENERAL PUBLIC LICENSE.txt");
+			File.Copy(@"..\..\GNU GENERAL PUBLIC LICENSE.txt",stTmpDir + @"\GNU GENERAL PUBLIC LICENSE.txt");
 			// svn export requires that the Src target not exist yet; it is created only here,
 			// inside a staging folder that was just emptied.
-			SvnExport(dirSrc.FullName, Path.GetFullPath(dirSrc.Name + ".tmp" + @"\Src"));
+			SvnExport(dirSrc.FullName, Path.GetFullPath(stTmpDir + @"\Src"));
 
             // PreserveDirectoryRoot is false, so the archive holds the staging folder's contents
             // at its root rather than under a folder of that name.
-            ZipManager.CreateZip(stZipName ,Path.GetFullPath(dirSrc.Name + ".tmp"));
+            ZipManager.CreateZip(stZipName ,Path.GetFullPath(stTmpDir));
 		}
 		
 		public static void SvnExport(string stSrcDir,string stDestDir)
@@ -159,6 +160,7 @@ Hit any key.");
 			// For source C:\Work\Foo and destination D:\Out this gives D:\Out\Foo.zip; an existing
 			// zip is deleted so Create mode starts from an empty archive.
 			string stZipName = dDest.FullName + @"\" + dSrc.Name + ".zip";
+			string stTmpDir = dSrc.Name + ".tmp";
                     
 			if (File.Exists(stZipName))
 			{
@@ -166,9 +168,9 @@ Hit any key.");
 			}
 			// A leftover staging folder from an earlier run would otherwise be merged into the new
 			// archive, since DirCopy overwrites files but never removes extra ones.
-			if (Directory.Exists(dSrc.Name + ".tmp"))
+			if (Directory.Exists(stTmpDir))
 			{
-				Directory.Delete(dSrc.Name + ".tmp", true);
+				Directory.Delete(stTmpDir, true);
 			}
 
 			Console.WriteLine("\nProcessing project " + dSrc.Name);
@@ -179,9 +181,9 @@ Hit any key.");
 
 			Tools.ZipIt(stZipName, dSrc);
 
-			if (Directory.Exists(dSrc.Name + ".tmp"))
+			if (Directory.Exists(stTmpDir))
 			{
-				Directory.Delete(dSrc.Name + ".tmp", true);
+				Directory.Delete(stTmpDir, true);
 			}
 					
 				}
